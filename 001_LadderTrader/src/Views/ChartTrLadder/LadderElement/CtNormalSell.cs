@@ -1,0 +1,136 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Markup;
+using App.Text;
+using EmbeddedAssemblies;
+using LadderTrader.Misc;
+using LadderTrader.ViewModels.LadderElements;
+using NinjaTrader.Cbi;
+
+namespace LadderTrader.Views.ChartTrLadder.LadderElement
+{
+    public class CtNormalSell : UserControl, IComponentConnector
+    {
+        internal Border SellBorder;
+        internal Grid SellGrid;
+        internal Button SellButton;
+        private bool _contentLoaded;
+
+        public CtNormalSell()
+        {
+            InitializeComponent();
+        }
+
+        private void UserControl_MouseEnter(object sender, MouseEventArgs e)
+        {
+            var vm = DataContext as PriceItemVM;
+            if (vm != null) vm.IsMouseEnter = true;
+        }
+
+        private void UserControl_MouseLeave(object sender, MouseEventArgs e)
+        {
+            var vm = DataContext as PriceItemVM;
+            if (vm != null) vm.IsMouseEnter = false;
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = DataContext as PriceItemVM;
+            if (vm == null) return;
+
+            int? quantity = null;
+            bool ctrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
+            bool shift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
+            OrderType orderType = OrderType.Limit;
+
+            if (ctrl && !shift)
+            {
+                if (!AppSettings.Default.leftMouseForMITEnabled) orderType = OrderType.MIT;
+                quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+            }
+            else if (shift && !ctrl)
+            {
+                quantity = 0;
+            }
+            else if (!ctrl && !shift)
+            {
+                if (AppSettings.Default.leftMouseForMITEnabled) orderType = OrderType.MIT;
+                quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+            }
+            else return;
+
+            vm.CmdSellOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
+        }
+
+        private void Button_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.MiddleButton == MouseButtonState.Pressed)
+            {
+                bool zoom = !AppSettings.Default.middleButtonClickEnabled;
+                if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
+                    zoom = !zoom;
+
+                var vm = DataContext as PriceItemVM;
+                if (vm != null)
+                {
+                    int? quantity = null;
+                    OrderType orderType = zoom ? OrderType.StopLimit : OrderType.StopMarket;
+                    quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+                    vm.CmdSellOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
+                }
+            }
+        }
+
+        // Generated component
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+                return;
+
+            _contentLoaded = true;
+            Uri resourceLocater = new Uri(TextResources.Text55(), UriKind.Relative);
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+        }
+
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        internal Delegate CreateDelegateFromMethod(Type delegateType, string handler)
+        {
+            return Delegate.CreateDelegate(delegateType, this, handler);
+        }
+
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        void IComponentConnector.Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 1:
+                    this.SellBorder = (Border)target;
+                    this.SellBorder.MouseEnter += new MouseEventHandler(UserControl_MouseEnter);
+                    this.SellBorder.MouseLeave += new MouseEventHandler(UserControl_MouseLeave);
+                    break;
+                case 2:
+                    this.SellGrid = (Grid)target;
+                    break;
+                case 3:
+                    this.SellButton = (Button)target;
+                    this.SellButton.Click += new RoutedEventHandler(Button_Click);
+                    this.SellButton.MouseDown += new MouseButtonEventHandler(Button_MouseDown);
+                    break;
+                default:
+                    _contentLoaded = true;
+                    break;
+            }
+        }
+    }
+}
