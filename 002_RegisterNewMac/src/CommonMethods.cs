@@ -114,7 +114,7 @@ namespace RegisterNewMac
         // To re register method call
         public static string ReRegisterMachine(string oldMachineId, string newMachineId, string email)
         {
-            string URI = "https://eas.licensing.example/API/updateMachine.php";
+            string URI = Environment.GetEnvironmentVariable("EAS_UPDATE_MACHINE_URL") ?? "https://eas.licensing.example/API/updateMachine.php";
 
             if (!string.IsNullOrEmpty(oldMachineId))
             {
