@@ -58,8 +58,14 @@ namespace NinjaTrader.Cbi
 		public void Change(IEnumerable<Order> toChange)
 		{
 			foreach (var order in toChange)
+			{
 				if (order.QuantityChanged > 0)
 					order.Quantity = order.QuantityChanged;
+				if (order.LimitPriceChanged > 0)
+					order.LimitPrice = order.LimitPriceChanged;
+				if (order.StopPriceChanged > 0)
+					order.StopPrice = order.StopPriceChanged;
+			}
 		}
 
 		public void Flatten(ICollection<Instrument> instruments)
@@ -171,6 +177,8 @@ namespace NinjaTrader.Cbi
 		public TimeInForce TimeInForce { get; set; }
 		public int Quantity { get; set; }
 		public int QuantityChanged { get; set; }
+		public double LimitPriceChanged { get; set; }
+		public double StopPriceChanged { get; set; }
 		public int Filled { get; set; }
 		public double LimitPrice { get; set; }
 		public double StopPrice { get; set; }

@@ -19,6 +19,23 @@ namespace LadderTrader.Converters
         #region IMultiValueConverter Members
 
         /// <summary>
+        /// Compares the first bound value with Threshold and returns ResultUnder, ResultEqual or
+        /// ResultOver; a value that is not a number gives the sixth bound value when there is one,
+        /// else ResultFallback.
+        /// </summary>
+        public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            double number;
+            if (values == null || values.Length < 1 || !double.TryParse((values[0] ?? "").ToString(), out number))
+                return getParam(values) ?? ResultFallback;
+
+            if (number < Threshold) return ResultUnder;
+            if (number > Threshold) return ResultOver;
+            return ResultEqual;
+        }
+
+
+        /// <summary>
         /// This overload takes a single target type, so it does not implement the
         /// IMultiValueConverter ConvertBack.
         /// </summary>

@@ -5,8 +5,6 @@ using System.Windows;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui;
 using NinjaTrader.Gui.Chart;
-using NinjaTrader.NinjaScript.DrawingTools;
-using System.ComponentModel.DataAnnotations;
 using NinjaTrader.Data;
 using System.Linq;
 using NinjaTrader.NinjaScript;

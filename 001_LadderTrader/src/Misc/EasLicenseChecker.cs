@@ -242,7 +242,7 @@ namespace LadderTrader.Misc
                 sb.AppendLine("EXCEPTION: '" + ex.Message + ex.InnerException?.Message + ex.StackTrace + ex.InnerException.StackTrace + "';");
             }
 
-            var sProductKeyPortalValue = "https://licensing.vendor.example/?mac=" + mac;
+            var sProductKeyPortalValue = (GetConfigElement("LicensePortalUrl") ?? "https://licensing.vendor.example/") + "?mac=" + mac;
 
             if (!string.IsNullOrEmpty(user))
             {

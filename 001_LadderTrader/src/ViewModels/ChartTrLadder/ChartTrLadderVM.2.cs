@@ -1,7 +1,4 @@
-using LadderTrader.Interfaces;
 using LadderTrader.Misc;
-using LadderTrader.Models;
-using LadderTrader.ViewModels.InfoWindows;
 using LadderTrader.ViewModels.LadderElements;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
@@ -76,9 +73,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                         catch (Exception ex) { }
                     //Stores our new data to our cache
                     pendingBidLevels.Clear();
-                    pendingBidLevels.AddRange(tListL2AskNew);
+                    pendingBidLevels.AddRange(tListL2BidNew);
                     pendingAskLevels.Clear();
-                    pendingAskLevels.AddRange(tListL2BidNew);
+                    pendingAskLevels.AddRange(tListL2AskNew);
 
                     // Without a valid licence the new snapshot stays in the pending buffers and
                     // the live lists keep their previous contents.
@@ -173,14 +170,14 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             IsAlive = false;
             if (depthInstrument != null)
             {
-                try { depthInstrument.Dispatcher.InvokeAsync(new Action(RefreshAll)); } catch (Exception ex) { }
+                try { depthInstrument.Dispatcher.InvokeAsync(new Action(RefreshAllPriceRows)); } catch (Exception ex) { }
                 // Setting both reset flags makes the next book update clear whatever has been
                 // written to the lists since this point.
                 try { askLevels.Clear(); bidLevels.Clear(); bidRemovedAt.Clear(); askRemovedAt.Clear(); bidsReset = true; asksReset = true; } catch (Exception ex) { }
             }
 
             // The count is decremented even when there is no depth instrument.
-            instanceCount--;
+            _instanceCounter--;
         }
 
         #endregion

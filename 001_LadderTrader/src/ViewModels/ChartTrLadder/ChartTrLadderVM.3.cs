@@ -21,7 +21,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
 			// The trial check sees only the absolute targetQty, so a call with a null targetQty is
 			// checked as zero.
-			if (LadderTrader.Misc.Utils._IsLicenseTrial && !IsWithinTrialQuantity(Math.Abs(targetQty ?? 0)))
+			if (LadderTrader.Misc.Utils._IsLicenseTrial && !CheckOrderQuantity_TrialPeriod(Math.Abs(targetQty ?? 0)))
 			{
 				trialLimitHandler?.Invoke(this, EventArgs.Empty);
 				return;
@@ -138,7 +138,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 												// cancelled or resized, and its quantity is
 												// collected into one plain order submitted after the
 												// loop.
-												SubmitOrder(account, instrument, tif, action, atmBalancedQuantity, pricePointMid, type, ownerAtm, TextResources.Text385());
+												PlaceOrder(account, instrument, tif, action, atmBalancedQuantity, pricePointMid, type, ownerAtm, TextResources.Text385());
 											}
 											else
 											{
@@ -150,7 +150,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 										else
 										{
 											if (ownerStrategy != null)
-												SubmitOrder(account, instrument, tif, action, deltaQnt, pricePointMid, type, ownerAtm, TextResources.Text385());
+												PlaceOrder(account, instrument, tif, action, deltaQnt, pricePointMid, type, ownerAtm, TextResources.Text385());
 											else
 											{
 												// The partial case takes the remaining delta off the
@@ -169,7 +169,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 							CancelAndChangeOrders(account, itemsToChange, itemsToCancel);
 
 							if (debugQnt > 0)
-								SubmitOrder(account, instrument, tif, action, debugQnt, pricePointMid, type, null, TextResources.Text116());
+								PlaceOrder(account, instrument, tif, action, debugQnt, pricePointMid, type, null, TextResources.Text116());
 						}
 					}
 
@@ -185,7 +185,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 						var ownerAtm = order.GetOwnerStrategy() as AtmStrategy;
 						if (ownerAtm != null && deltaQnt > 0)
 						{
-							SubmitOrder(account, instrument, tif, action, deltaQnt, pricePointMid, type, ownerAtm, TextResources.Text386());
+							PlaceOrder(account, instrument, tif, action, deltaQnt, pricePointMid, type, ownerAtm, TextResources.Text386());
 						}
 						else
 						{
@@ -195,7 +195,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 					}
 					else if (!isDeltaQty)
 					{
-						SubmitOrder(account, instrument, tif, action, deltaQnt, pricePointMid, type, atm, TextResources.Text386());
+						PlaceOrder(account, instrument, tif, action, deltaQnt, pricePointMid, type, atm, TextResources.Text386());
 					}
 				}
 				else
@@ -236,7 +236,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 			{
 				try
 				{
-					SubmitOrder(account, instrument, tif, action, quantity, pricePointMid, type, atm, TextResources.Text386());
+					PlaceOrder(account, instrument, tif, action, quantity, pricePointMid, type, atm, TextResources.Text386());
 				}
 				catch (System.Exception)
 				{
@@ -314,7 +314,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 			}
 			return key;
 		}
-		private void CancelAndChangeOrders(Account account, List<Order>? toBeChanged, List<Order>? toBeCanceled)
+		internal void CancelAndChangeOrders(Account account, List<Order>? toBeChanged, List<Order>? toBeCanceled)
 		{
 			if (!LadderTrader.Misc.Utils.IsLicenceValid()) return;
 
@@ -323,7 +323,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 			var orderQuantity = toBeChanged?.Sum(o => o.Quantity) ?? 0;
 			orderQuantity -= toBeChanged?.Sum(o => o.Quantity - o.Filled) ?? 0;
 
-			if (LadderTrader.Misc.Utils._IsLicenseTrial && !IsWithinTrialQuantity(orderQuantity))
+			if (LadderTrader.Misc.Utils._IsLicenseTrial && !CheckOrderQuantity_TrialPeriod(orderQuantity))
 			{
 				trialLimitHandler?.Invoke(this, EventArgs.Empty);
 				return;
@@ -429,7 +429,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 		{
 			if (!LadderTrader.Misc.Utils.IsLicenceValid()) return;
 
-			if (LadderTrader.Misc.Utils._IsLicenseTrial && !IsWithinTrialOrderLimit())
+			if (LadderTrader.Misc.Utils._IsLicenseTrial && !Check_SingleOrderOrStrategyBase_TrialPeriod())
 			{
 				trialLimitHandler?.Invoke(this, EventArgs.Empty);
 				return;

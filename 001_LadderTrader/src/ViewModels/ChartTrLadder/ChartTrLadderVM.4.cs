@@ -249,14 +249,14 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     }
                     else
                     {
-                        FlatBackColor = oe;
+                        FlatBackColor = flatBackBrush;
                         OP_ClearLatestFillPrice(true);
                         cancelLatestPrice = false;
                     }
                 }
                 else
                 {
-                    FlatBackColor = oe;
+                    FlatBackColor = flatBackBrush;
                     MarketPosition = NinjaTrader.Cbi.MarketPosition.Flat;
 
                     OP_ClearLatestFillPrice(true);
@@ -484,11 +484,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 return;
 
             // The request is built first, but nothing is sent without a valid licence, and that
-            // return raises no event. During a trial an order that would break the limit raises qw
-            // instead of being sent.
+            // return raises no event. During a trial an order that would break the limit raises
+            // Evt_TrialPeriodLimitRestricted instead of being sent.
             if (Utils._IsLicenseTrial && !CheckOrderQuantity_TrialPeriod(action.Quantity))
             {
-                qw?.Invoke(this, EventArgs.Empty);
+                trialLimitHandler?.Invoke(this, EventArgs.Empty);
                 return;
             }
 

@@ -6,37 +6,21 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
 using App.Text;
-using LadderTrader.Constants;
-using LadderTrader.DataControls;
-using LadderTrader.DataModels.ChartTrLadder;
-using LadderTrader.Loggers;
-using LadderTrader.ViewModels.ChartTrLadder.ConnectionControl;
-using LadderTrader.ViewModels.ChartTrLadder.LadderRow;
-using LadderTrader.ViewModels.ChartTrLadder.RecentOrders;
-using LadderTrader.ViewModels.ChartTrLadder.SnR;
-using LadderTrader.ViewModels.ChartTrLadder.Window;
-using LadderTrader.ViewModels.ChartTrLadder.WorkingOrders;
-using LadderTrader.ViewModels.Helpers;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.Gui.Chart;
 using NinjaTrader.NinjaScript;
 using Account = NinjaTrader.Cbi.Account;
 using AccountItem = NinjaTrader.Cbi.AccountItem;
-using Bars = NinjaTrader.Data.Bars;
 using Instrument = NinjaTrader.Cbi.Instrument;
 using MarketPosition = NinjaTrader.Cbi.MarketPosition;
-using MyChartTrader = LadderTrader.ViewModels.ChartTrLadder.Window.MyChartTrader;
 using Order = NinjaTrader.Cbi.Order;
 using OrderAction = NinjaTrader.Cbi.OrderAction;
 using OrderState = NinjaTrader.Cbi.OrderState;
 using OrderType = NinjaTrader.Cbi.OrderType;
-using OutsideRthEntryLimits = LadderTrader.ViewModels.ChartTrLadder.Window.OutsideRthEntryLimits;
 using Position = NinjaTrader.Cbi.Position;
 using Timer = System.Timers.Timer;
 using TimeInForce = NinjaTrader.Cbi.TimeInForce;
-using Tools = NinjaTrader.Core.Tools;
-using Trade = LadderTrader.ViewModels.ChartTrLadder.Helpers.Trade;
 
 
 
@@ -69,7 +53,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 // Deferred query, so it is enumerated again by each call below and reflects the
                 // orders at that moment.
                 IEnumerable<Order> chartOrders = SelectedAccount.Orders
-                    .Where(IsOrderForChartInstrument)
+                    .Where(IsForChartInstrument)
                     .Where(o => !Order.IsTerminalState(o.OrderState));
                 List<StrategyBase> atmStrategies = chartOrders
                     .Select(o => o.GetOwnerStrategy())
@@ -293,14 +277,14 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
                     // A null account or null order list yields an empty list, so both counts
                     // become 0 and the ladder is cleared.
-                    List<Order> workingOrders = accountOrders?.Where(IsActiveChartOrder)?.ToList() ?? new List<Order>();
+                    List<Order> workingOrders = accountOrders?.Where(IsWorkingChartOrder)?.ToList() ?? new List<Order>();
                     WorkingBuyOrders = workingOrders.Count(o => o.OrderAction == OrderAction.Buy || o.OrderAction == OrderAction.BuyToCover);
                     WorkingSellOrders = workingOrders.Count(o => o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort);
                     // Orders are grouped by the price GetOrderPrice returns, one ladder row per
                     // distinct price.
-                    workingOrders.GroupBy<Order, double>(GetOrderPrice).ToList().ForEach(group => ordersByPrice[group.Key] = group.ToList());
+                    workingOrders.GroupBy<Order, double>(GetOrderDisplayPrice).ToList().ForEach(group => ordersByPrice[group.Key] = group.ToList());
                     UiDispatcher.Invoke(() => UpdateLadderOrders(ordersByPrice));
-                    UiDispatcher.Invoke(new Action(RefreshOrdersInfo));
+                    UiDispatcher.Invoke(new Action(RefreshPriceRowsOrdersInfos));
                 }
             }
         }

@@ -377,7 +377,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 return;
             }
 
-            Task.Run(() => LoadPricesAsync());
+            Task.Run(() => ReversePositionAsync());
         }
 
         private void OnExecutionUpdate(object sender, ExecutionEventArgs e)
@@ -390,7 +390,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             // have no stop loss or profit target and come from a named entry signal. A failure on
             // one strategy does not stop the others.
             SelectedAccount.Orders
-               .Where(IsOrderOfChartInstrument)
+               .Where(BelongsToChartInstrument)
                .Where(o => o.Instrument != null &&
                   o.Instrument != null &&
                   o.Instrument.MasterInstrument != null &&
@@ -670,7 +670,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             // dispatcher and nothing else is done here.
             if (!(UiDispatcher?.CheckAccess() ?? false))
             {
-                UiDispatcher?.Invoke(ResetLadder);
+                UiDispatcher?.Invoke(RemovePriceElements);
                 return;
             }
 
@@ -709,7 +709,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             }
         }
 
-        private PriceItemVM FindPriceRow(double y)
+        private PriceItemVM FindPriceRow(double y, MarketDataType? marketDataType = null)
         {
             // Any exception, such as an empty PriceElements throwing from Last(), is treated as
             // "no row" and returns null.
@@ -784,7 +784,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 return;
             }
 
-            Task.Run(() => SetPriceRowsRebuild());
+            Task.Run(() => RefreshAllPriceRows());
         }
 
         private void RefreshPriceRows(bool immediate)

@@ -21,7 +21,7 @@ namespace NinjaTrader.Gui.NinjaScript
 	{
 		const string								computerIcon				= "ControlCenterMenuItemNew";
 		const string								chartMenuId					= "ChartLadderTraderMenu";
-		private LadderTrader.Views.LadderTraderViews.WinLadderTrader	wndLtNt8	= null;
+		private LadderTraderWindow	wndLtNt8	= null;
 
 		protected override void OnStateChange()
 		{
@@ -160,7 +160,7 @@ namespace NinjaTrader.Gui.NinjaScript
 		{
 			// Each click opens a new window and overwrites wndLtNt8, so the field refers only to
 			// the most recent window.
-			wndLtNt8 = new WinLadderTrader();
+			wndLtNt8 = new LadderTraderWindow();
 			wndLtNt8.WindowStartupLocation	= WindowStartupLocation.CenterScreen;
 			wndLtNt8.Show();
 		}

@@ -5,6 +5,7 @@ namespace NinjaTrader.Gui.NinjaScript
 	using System.Xml.Linq;
 	using App.Text;
 	using LadderTrader.ViewModels.ChartTrLadder;
+	using LadderTrader.Views.ChartTrLadder;
 	using NinjaTrader.Gui.Tools;
 
 	/// <summary>
@@ -33,6 +34,11 @@ namespace NinjaTrader.Gui.NinjaScript
 					ParentWindow		= Window.GetWindow(this),
 				};
 			this.DataContext = ChartTrLadderVM;
+
+			// One ladder page in the tab control, so the workspace Save and Restore reach it.
+			this.MainTabControl = new NTTabControl();
+			this.MainTabControl.Items.Add(new TPgChartTrLadder(ChartTrLadderVM) { DataContext = ChartTrLadderVM });
+			this.Content = this.MainTabControl;
 
 			this.Loaded += LadderTraderWindowLoaded;
 		}
