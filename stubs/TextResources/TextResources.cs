@@ -15,11 +15,6 @@ namespace App.Text
 		public static string Text13() => string.Empty;
 		public static string Text16() => string.Empty;
 		public static string Text17() => string.Empty;
-		public static string Text53() => string.Empty;
-		public static string Text54() => string.Empty;
-		public static string Text55() => string.Empty;
-		public static string Text58() => string.Empty;
-		public static string Text59() => string.Empty;
 		public static string Text116() => string.Empty;
 		public static string Text217() => string.Empty;
 		public static string Text219() => string.Empty;

@@ -36,12 +36,13 @@ namespace NinjaTrader.Gui.NinjaScript
 		}
 
 		/// <summary>
-		/// Called for every window the platform creates; windows that are not the Control Center
-		/// are ignored further down.
+		/// Called for every window the platform creates: the Control Center gets the ladder entry
+		/// and each chart gets the ladder menu; other windows are ignored further down.
 		/// </summary>
 		protected override void OnWindowCreated(Window window)
 		{
 			CreateItemMenuInControlCenter(window);
+			FindCCMenu(window);
 		}
 
 

@@ -15,13 +15,8 @@ using NinjaTrader.Cbi;
 
 namespace LadderTrader.Views.ChartTrLadder.LadderElement
 {
-    public class CtNormalBuy : UserControl, IComponentConnector
+    public partial class CtNormalBuy : UserControl
     {
-        internal Border BuyBorder;
-        internal Grid BuyGrid;
-        internal Button BuyButton;
-        private bool _contentLoaded;
-
         public CtNormalBuy()
         {
             InitializeComponent();
@@ -92,56 +87,6 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
                     quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersBuy + (vm.ParentLadder?.SelectedQuantity ?? 1)));
                     vm.CmdBuyOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
                 }
-            }
-        }
-
-        // Generated component
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-
-            _contentLoaded = true;
-            Uri resourceLocater = new Uri(TextResources.Text54(), UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal Delegate CreateDelegateFromMethod(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.BuyBorder = (Border)target;
-                    this.BuyBorder.MouseEnter += new MouseEventHandler(UserControl_MouseEnter);
-                    this.BuyBorder.MouseLeave += new MouseEventHandler(UserControl_MouseLeave);
-                    break;
-                case 2:
-                    this.BuyGrid = (Grid)target;
-                    break;
-                case 3:
-                    this.BuyButton = (Button)target;
-                    this.BuyButton.MouseWheel += new MouseWheelEventHandler(Button_MouseWheel);
-                    this.BuyButton.MouseDown += new MouseButtonEventHandler(Button_MouseDown_1);
-                    this.BuyButton.Click += new RoutedEventHandler(Button_Click);
-                    break;
-                case 4:
-                    ((Button)target).MouseRightButtonDown += new MouseButtonEventHandler(Button_MouseDown);
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
             }
         }
     }

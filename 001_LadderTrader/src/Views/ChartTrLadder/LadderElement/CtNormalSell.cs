@@ -15,13 +15,8 @@ using NinjaTrader.Cbi;
 
 namespace LadderTrader.Views.ChartTrLadder.LadderElement
 {
-    public class CtNormalSell : UserControl, IComponentConnector
+    public partial class CtNormalSell : UserControl
     {
-        internal Border SellBorder;
-        internal Grid SellGrid;
-        internal Button SellButton;
-        private bool _contentLoaded;
-
         public CtNormalSell()
         {
             InitializeComponent();
@@ -84,52 +79,6 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
                     quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
                     vm.CmdSellOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
                 }
-            }
-        }
-
-        // Generated component
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-
-            _contentLoaded = true;
-            Uri resourceLocater = new Uri(TextResources.Text55(), UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal Delegate CreateDelegateFromMethod(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.SellBorder = (Border)target;
-                    this.SellBorder.MouseEnter += new MouseEventHandler(UserControl_MouseEnter);
-                    this.SellBorder.MouseLeave += new MouseEventHandler(UserControl_MouseLeave);
-                    break;
-                case 2:
-                    this.SellGrid = (Grid)target;
-                    break;
-                case 3:
-                    this.SellButton = (Button)target;
-                    this.SellButton.Click += new RoutedEventHandler(Button_Click);
-                    this.SellButton.MouseDown += new MouseButtonEventHandler(Button_MouseDown);
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
             }
         }
     }

@@ -12,10 +12,8 @@ using NinjaTrader.Cbi;
 
 namespace LadderTrader.Views.ChartTrLadder.LadderElement
 {
-    public class CtWorkingBuy : UserControl, IComponentConnector, IStyleConnector
+    public partial class CtWorkingBuy : UserControl
     {
-        private bool _contentLoaded;
-
         public CtWorkingBuy()
         {
             InitializeComponent();
@@ -31,51 +29,6 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
 
         private void Button_MouseDown(object sender, MouseButtonEventArgs e)
         {
-        }
-
-        // Generated component
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-
-            _contentLoaded = true;
-            Uri resourceLocater = new Uri(TextResources.Text59(), UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal Delegate CreateDelegateFromMethod(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            _contentLoaded = true;
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IStyleConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((Button)target).Click += new RoutedEventHandler(Button_Click);
-                    break;
-                case 2:
-                    ((Button)target).MouseRightButtonDown += new MouseButtonEventHandler(Button_MouseDown);
-                    ((Button)target).PreviewMouseRightButtonDown += new MouseButtonEventHandler(Button_MouseDown);
-                    break;
-            }
         }
     }
 }

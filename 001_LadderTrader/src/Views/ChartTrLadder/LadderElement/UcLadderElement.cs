@@ -15,14 +15,13 @@ using NinjaTrader.Cbi;
 
 namespace LadderTrader.Views.ChartTrLadder.LadderElement
 {
-    public class UcLadderElement : UserControl, IComponentConnector
+    public partial class UcLadderElement : UserControl
     {
         public static int _Sts_MeasureCount = 0;
         public static int _Sts_ArrangeCount = 0;
         public static double _Sts_MeasureTotalMs = 0;
         public static double _Sts_ArrangeTotalMs = 0;
 
-        private bool _contentLoaded;
         private bool _dragIsActive;
         private bool _dragCanceled;
         private object _dragData;
@@ -168,34 +167,6 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
                 quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
                 vm.CmdSellOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
             }
-        }
-
-        // Generated component
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-
-            _contentLoaded = true;
-            Uri resourceLocater = new Uri(TextResources.Text58(), UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal Delegate CreateDelegateFromMethod(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            _contentLoaded = true;
         }
     }
 }
