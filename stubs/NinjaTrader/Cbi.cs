@@ -68,11 +68,7 @@ namespace NinjaTrader.Cbi
 			}
 		}
 
-		public void Flatten(ICollection<Instrument> instruments)
-		{
-			orders.RemoveAll(o => instruments.Contains(o.Instrument));
-			positions.RemoveAll(p => instruments.Contains(p.Instrument));
-		}
+		public void Flatten(ICollection<Instrument> instruments) => orders.RemoveAll(o => instruments.Contains(o.Instrument));
 
 		public AccountItemValue GetAccountItem(AccountItem item, Currency currency) => new AccountItemValue();
 
@@ -146,8 +142,6 @@ namespace NinjaTrader.Cbi
 		public object SyncMarketDepth { get; } = new object();
 		public MarketData MarketData => marketData ??= new MarketData(this);
 		public MarketDepth<MarketDepthRow> MarketDepth => marketDepth ??= new MarketDepth<MarketDepthRow>(this);
-		public Connection Connection { get; set; }
-
 		// Looks an instrument up by its full name; an unknown name gives a new one only when asked.
 		public static Instrument GetInstrument(string name, bool create)
 		{
@@ -159,9 +153,9 @@ namespace NinjaTrader.Cbi
 			}
 		}
 
-		public Connection GetDataConnection(Feature feature, bool realtime) => Connection;
+		public Connection GetDataConnection(Feature feature, bool realtime) => null;
 
-		public Connection GetMarketDataConnection() => Connection;
+		public Connection GetMarketDataConnection() => null;
 
 		public override string ToString() => FullName;
 	}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using LadderTrader.ViewModels.ChartTrLadder;
@@ -48,6 +49,29 @@ namespace LadderTrader.Views.ChartTrLadder
         {
             if (DataContext is ChartTrLadderVM vm)
                 vm.IsWindowVisible = IsVisible;
+        }
+
+        private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is ChartTrLadderVM oldVm)
+                oldVm.Evt_RecenterRequired -= OnRecenterRequired;
+            if (e.NewValue is ChartTrLadderVM newVm)
+                newVm.Evt_RecenterRequired += OnRecenterRequired;
+        }
+
+        /// <summary>
+        /// Brings the row of the current price into view.
+        /// </summary>
+        private void OnRecenterRequired(object sender, EventArgs e)
+        {
+            var vm = (ChartTrLadderVM)sender;
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                var row = vm.PriceElements.FirstOrDefault(r => r.PricePointLow <= vm.CurrentPrice && vm.CurrentPrice < r.PricePointHigh);
+                if (row != null)
+                    PriceRows.ScrollIntoView(row);
+                vm.IsRecenterRequired = false;
+            }));
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
