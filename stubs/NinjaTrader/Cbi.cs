@@ -200,8 +200,12 @@ namespace NinjaTrader.Cbi
 		public int Quantity { get; set; }
 		public double AveragePrice { get; set; }
 
+		// double.MinValue asks for the PnL at the instrument's last price (the average price while
+		// there is none); any other price is used as it is.
 		public double GetUnrealizedProfitLoss(PerformanceUnit unit, double price)
 		{
+			if (price == double.MinValue)
+				price = Instrument?.MarketData?.Last?.Price ?? AveragePrice;
 			int direction = MarketPosition == MarketPosition.Long ? 1 : MarketPosition == MarketPosition.Short ? -1 : 0;
 			return (price - AveragePrice) * Quantity * direction;
 		}

@@ -101,6 +101,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     pendingBidLevels = tListTemp1;
                     pendingAskLevels = tListTemp2;
                 }
+
+                // The rows are refreshed from the swapped lists once the depth lock is released.
+                ThrottleUiUpdate();
             }
         }
 

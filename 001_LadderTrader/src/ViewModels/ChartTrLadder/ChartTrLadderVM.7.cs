@@ -371,7 +371,8 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
         /// <summary>
         /// Makes sure a row covers the price: an empty ladder is laid out VisibleRowRadius rows
-        /// either side of it, and a price above or below the rows adds rows up to it.
+        /// either side of it and the view is asked to bring the current price into view, and a
+        /// price above or below the rows adds rows up to it.
         /// </summary>
         private void OnPriceElementsUpdate(double price, object arg)
         {
@@ -382,6 +383,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             {
                 for (int i = VisibleRowRadius; i >= -VisibleRowRadius; i--)
                     PriceElements.Add(CreateRowForPrice(price + i * InstrumentTickSize));
+                RecenterChart(null);
             }
             else if (price >= PriceElements.First().PricePointHigh)
             {

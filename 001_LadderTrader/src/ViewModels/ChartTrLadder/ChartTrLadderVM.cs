@@ -751,6 +751,8 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             {
                 UiDispatcher?.BeginInvoke(new Action(() =>
                 {
+                    // A row must cover the traded price before the trade is applied to it.
+                    OnPriceElementsUpdate(args.Price, null);
                     ApplyPriceUpdate(args.MarketDataType, args.Price, args.Volume, null);
                 }), DispatcherPriority.Send);
             }
