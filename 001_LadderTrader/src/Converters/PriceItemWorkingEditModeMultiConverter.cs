@@ -13,8 +13,8 @@ namespace LadderTrader.Converters
 
         #region IMultiValueConverter Members
         /// <summary>
-        /// True only when the entered price parses, the shown buy mode equals IsModeBuy, and the
-        /// item's mid price equals the entered number exactly.
+        /// True only when the entered price is a double or parsable text, the shown buy mode equals
+        /// IsModeBuy, and the item's mid price equals the entered number exactly.
         /// </summary>
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -24,8 +24,10 @@ namespace LadderTrader.Converters
 
                 // check if entry-price which entered into UI is valid
                 if (values.Length < 1) return false;
-                // Parsing uses the current thread culture, not the binding culture argument.
-                if (!double.TryParse((values[0] ?? "").ToString(), out number)) return false;
+                // A double is taken as it is, so no digits are lost; text is parsed with the
+                // current thread culture, not the binding culture argument.
+                if (values[0] is double price) number = price;
+                else if (!double.TryParse(values[0] as string, out number)) return false;
 
                 // buy mode shown in the UI
                 bool isModeBuyUI = bool.Parse((values[1] ?? "").ToString());

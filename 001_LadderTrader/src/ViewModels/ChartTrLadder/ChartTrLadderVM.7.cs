@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
+using App.Text;
 using EmbeddedAssemblies;
 using LadderTrader.Misc;
 using LadderTrader.ViewModels.LadderElements;
@@ -274,8 +275,32 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             return true;
         }
 
+        /// <summary>
+        /// Closes the chart instrument's orders and position once the licence, trial, account and
+        /// instrument checks pass, as Flatten and order entry check them.
+        /// </summary>
         private void CloseOrderAsync(object param)
         {
+            if (!Utils.IsLicenceValid()) return;
+
+            if (Utils._IsLicenseTrial && !Check_SingleOrderOrStrategyBase_TrialPeriod())
+            {
+                trialLimitHandler?.Invoke(this, EventArgs.Empty);
+                return;
+            }
+
+            if (SelectedAccount == null)
+            {
+                MessageBox.Show(TextResources.Text379(), TextResources.Text380());
+                return;
+            }
+
+            if (ChartInstrument == null)
+            {
+                MessageBox.Show(TextResources.Text381(), TextResources.Text380());
+                return;
+            }
+
             Work_CloseLive();
         }
 

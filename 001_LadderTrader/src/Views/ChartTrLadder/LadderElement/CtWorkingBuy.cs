@@ -29,6 +29,8 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
 
         private void Button_MouseDown(object sender, MouseButtonEventArgs e)
         {
+            var vm = DataContext as PriceItemVM;
+            vm?.ParentLadder?.SetItemEditMode(vm, true);
         }
     }
 }

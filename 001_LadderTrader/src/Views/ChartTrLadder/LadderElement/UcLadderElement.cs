@@ -137,6 +137,12 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
         {
         }
 
+        private void WorkingSellButton_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            var vm = DataContext as PriceItemVM;
+            vm?.ParentLadder?.SetItemEditMode(vm, false);
+        }
+
         private void UserControl_ChartMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ChangedButton == MouseButton.Middle)

@@ -38,6 +38,13 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
                 ChartTrLadderVM chart = this.DataContext as ChartTrLadderVM;
                 ChartTrLadderVmConfigValues stngs = chart.GetWkConfig();
 
+                // The selectors' starting values reach the view model as their change handlers
+                // would hand them on.
+                chart.SelectedQuantity = quantityUpDown.Value;
+                chart.SelectedTif = tifSelector.SelectedTif;
+                chart.SelectedAccount = accountSelector.SelectedAccount;
+                chart.SelectedAtm = atmSelector.SelectedAtmStrategy;
+
                 //Delay setting the selected values until data context and controls are loaded
                 if(stngs != null)
                 {
