@@ -41,6 +41,7 @@ namespace NinjaTrader.Gui.NinjaScript
 			this.Content = this.MainTabControl;
 
 			this.Loaded += LadderTraderWindowLoaded;
+			this.Closed += LadderTraderWindowClosed;
 		}
 		#endregion
 
@@ -49,9 +50,12 @@ namespace NinjaTrader.Gui.NinjaScript
 
 		public void Restore(XDocument document, XElement element)
 		{
-			// Restore and Save skip the XML when the tab control is missing, instead of throwing.
+			// Restore and Save skip the tab pages when the tab control is missing, instead of throwing.
 			if (this.MainTabControl != null)
 				this.MainTabControl.RestoreFromXElement(element);
+			// The tool bar applies the restored account, instrument, ATM, quantity and TIF when it
+			// loads.
+			ChartTrLadderVM.RestoreFromXElement(document, element);
 		}
 		
 		
@@ -59,6 +63,7 @@ namespace NinjaTrader.Gui.NinjaScript
 		{
 			if (this.MainTabControl != null)
 				this.MainTabControl.SaveToXElement(element);
+			ChartTrLadderVM.SaveToXEelement(element);
 		}
 
 		#endregion
@@ -78,6 +83,12 @@ namespace NinjaTrader.Gui.NinjaScript
 				var id = TextResources.Text16() + Guid.NewGuid().ToString(TextResources.Text17());
 				this.WorkspaceOptions = new WorkspaceOptions(id, this);
 			}
+		}
+
+		// A closed window ends its ladder: the background loops stop and the depth lists clear.
+		private void LadderTraderWindowClosed(object sender, EventArgs e)
+		{
+			ChartTrLadderVM.Cleanup();
 		}
         #endregion
     }
