@@ -233,7 +233,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     cancelLatestPrice = true;
 
                 // Short shows red and long shows green, both marking the average price as the
-                // latest fill. Flat or no position restores oe and clears the fill mark.
+                // latest fill. Flat or no position restores flatBackBrush and clears the fill mark.
                 if (pos != null)
                 {
                     MarketPosition = pos.MarketPosition;

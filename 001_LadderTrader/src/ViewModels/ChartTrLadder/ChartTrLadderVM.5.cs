@@ -280,7 +280,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     List<Order> workingOrders = accountOrders?.Where(IsWorkingChartOrder)?.ToList() ?? new List<Order>();
                     WorkingBuyOrders = workingOrders.Count(o => o.OrderAction == OrderAction.Buy || o.OrderAction == OrderAction.BuyToCover);
                     WorkingSellOrders = workingOrders.Count(o => o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort);
-                    // Orders are grouped by the price GetOrderPrice returns, one ladder row per
+                    // Orders are grouped by the price GetOrderDisplayPrice returns, one ladder row per
                     // distinct price.
                     workingOrders.GroupBy<Order, double>(GetOrderDisplayPrice).ToList().ForEach(group => ordersByPrice[group.Key] = group.ToList());
                     UiDispatcher.Invoke(() => UpdateLadderOrders(ordersByPrice));

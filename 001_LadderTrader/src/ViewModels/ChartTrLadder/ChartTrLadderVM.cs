@@ -666,7 +666,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 return;
             }
 
-            // When called off the UI thread, the work is marshalled to ResetLadder on the
+            // When called off the UI thread, the work is marshalled to RemovePriceElements on the
             // dispatcher and nothing else is done here.
             if (!(UiDispatcher?.CheckAccess() ?? false))
             {
