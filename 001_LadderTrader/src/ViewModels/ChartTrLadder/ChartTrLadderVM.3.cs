@@ -11,9 +11,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 	public partial class ChartTrLadderVM
 	{
 		/// <summary>
-		/// Moves the working orders on one side toward a target quantity. A null targetQty means
-		/// the current unbracketed working quantity plus SelectedQuantity. With isDeltaQty,
-		/// targetQty is the change itself, not the total.
+		/// Moves the working orders on one side at one price toward a target quantity. A null
+		/// targetQty means the current unbracketed working quantity plus SelectedQuantity. With
+		/// isDeltaQty, targetQty is the change itself, not the total.
 		/// </summary>
 		public void OP_CreateBuyOrSellOrder(double pricePointMid, OrderAction action, OrderType type, int? targetQty = null, bool isDeltaQty = false)
 		{
@@ -64,7 +64,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 			else
 			{ orderActions.Add(OrderAction.Buy); orderActions.Add(OrderAction.BuyToCover); }
 
-			var actionOrders = SelectedAccount?.Orders?.ToList()?.Where(o => orderActions.Contains(o.OrderAction))?.ToList();
+			// Only this side's working orders on the chart instrument at the row's price count, as
+			// the row's target quantity does.
+			var actionOrders = SelectedAccount?.Orders?.ToList()?.Where(o => orderActions.Contains(o.OrderAction) && IsWorkingChartOrder(o) && IsPriceEqual(GetOrderDisplayPrice(o), pricePointMid))?.ToList();
 
 			var cancelOrders = GetWorkingOrders(orderActions);
 
@@ -143,7 +145,8 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 											else
 											{
 												itemsToCancel.AddRange(pair.Where(x => x.Quantity - x.Filled <= atmBalancedQuantity));
-												itemsToChange.AddRange(pair.Where(x => x.Quantity - x.Filled > atmBalancedQuantity));
+												// The larger leg keeps what is left over the absorbed quantity.
+												pair.Where(x => x.Quantity - x.Filled > atmBalancedQuantity).ToList().ForEach(i => { i.QuantityChanged = i.Quantity - atmBalancedQuantity; itemsToChange.Add(i); });
 												debugQnt += atmBalancedQuantity;
 											}
 										}
@@ -289,7 +292,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 		}
 		private List<Order>? GetWorkingOrders(List<OrderAction> action)
 		{
-			return SelectedAccount?.Orders?.ToList()?.Where(o => action.Contains(o.OrderAction))?.ToList();
+			return SelectedAccount?.Orders?.ToList()?.Where(o => action.Contains(o.OrderAction) && IsWorkingChartOrder(o))?.ToList();
 		}
 		private bool HasOwnedOcoOrder(Order o)
 		{
@@ -403,12 +406,12 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 			else
 			{ orderActions.Add(OrderAction.Buy); orderActions.Add(OrderAction.BuyToCover); }
 
-			var actionOrders = account.Orders?.ToList()?.Where(o => orderActions.Contains(o.OrderAction))?.ToList() ?? new List<Order>();
+			var actionOrders = account.Orders?.ToList()?.Where(o => orderActions.Contains(o.OrderAction) && IsWorkingChartOrder(o))?.ToList() ?? new List<Order>();
 
 			var toBeCancelled = new List<Order>();
 
-			// Every order on that side is cancelled, including strategy-owned ones. Null entries
-			// are skipped.
+			// Every working order on that side of the chart instrument is cancelled, including
+			// strategy-owned ones. Null entries are skipped.
 			while (actionOrders.Any())
 			{
 				var item = actionOrders.FirstOrDefault();
