@@ -128,10 +128,10 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             if (IsAlive == false)
                 return;
 
-            var tAsyncFunc = new Action(() => Op_L2BookUpdate(ev));
+            var tAsyncFunc = new Action(new L2BookDispatch { Owner = this, Args = ev }.ProcessBookUpdate);
             // On the UI thread the rebuild is handed to the thread pool so the dispatcher is not
-            // blocked. On other threads it runs at once under updateLock, so those callers never
-            // overlap each other.
+            // blocked. On other threads it runs at once. Both hold updateLock, so no two updates
+            // overlap.
             if (UiDispatcher.CheckAccess())
                 Task.Run(tAsyncFunc);
             else
@@ -418,8 +418,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             //Up
             var tIsNeedCenter = false;
             // Below 15 % the current price sits near the top. Rows are taken from the bottom, down
-            // to the middle, and are given new prices. For example, with 40 rows and the current
-            // price at index 4, 40 / 2 - 4 = 16 rows are moved.
+            // to the middle, and put back above the top row with new prices. For example, with 40
+            // rows and the current price at index 4, 40 / 2 - 4 = 16 rows are moved. Above 85 %
+            // rows move from the top to below the bottom row in the same way.
             if (tPercent < 0.15D)
             {
                 var tRemoveCount = (PriceElements.Count() / 2) - tIndexCurrentPrice;
@@ -428,7 +429,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     //We should create another iteration on just this elements
                     tIsNeedCenter = true;
                     // The rows are captured before removal so the same PriceItemVM instances can
-                    // be given new prices after they are taken out of the list.
+                    // be given new prices and put back after they are taken out of the list.
                     var tPriceElements = PriceElements.Skip(PriceElements.Count() - tRemoveCount).Take(tRemoveCount).ToList();
                     if (tIsDispatcherUI)
                     {
@@ -452,10 +453,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                         tPriceElements.ForEach(
                             p =>
                             {
-                                var tPricePointMid = tPriceMin - (((PriceElements.Count() - 1) - (tPriceElements.IndexOf(p) + 1)) * InstrumentTickSize);
+                                var tPricePointMid = tPriceMin + ((tPriceElements.Count - tPriceElements.IndexOf(p)) * InstrumentTickSize);
                                 p.PricePointLow = tPricePointMid - (InstrumentTickSize / 2);
                                 p.PricePointMid = tPricePointMid;
                                 p.PricePointHigh = tPricePointMid + (InstrumentTickSize / 2);
+                                PriceElements.Insert(tPriceElements.IndexOf(p), p);
                             });
                     }
                     else
@@ -465,10 +467,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                             tPriceElements.ForEach(
                                 p =>
                                 {
-                                    var tPricePointMid = tPriceMin - (((PriceElements.Count() - 1) - (tPriceElements.IndexOf(p) + 1)) * InstrumentTickSize);
+                                    var tPricePointMid = tPriceMin + ((tPriceElements.Count - tPriceElements.IndexOf(p)) * InstrumentTickSize);
                                     p.PricePointLow = tPricePointMid - (InstrumentTickSize / 2);
                                     p.PricePointMid = tPricePointMid;
                                     p.PricePointHigh = tPricePointMid + (InstrumentTickSize / 2);
+                                    PriceElements.Insert(tPriceElements.IndexOf(p), p);
                                 });
                         });
                     }
@@ -493,10 +496,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                         tPriceElements.ForEach(
                             p =>
                             {
-                                var tPricePointMid = tPriceMin + (((PriceElements.Count() - 1) - (tPriceElements.IndexOf(p) + 1)) * InstrumentTickSize);
+                                var tPricePointMid = tPriceMin - ((tPriceElements.IndexOf(p) + 1) * InstrumentTickSize);
                                 p.PricePointLow = tPricePointMid - (InstrumentTickSize / 2);
                                 p.PricePointMid = tPricePointMid;
                                 p.PricePointHigh = tPricePointMid + (InstrumentTickSize / 2);
+                                PriceElements.Add(p);
                             });
                     }
                     else
@@ -510,10 +514,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                             tPriceElements.ForEach(
                                 p =>
                                 {
-                                    var tPricePointMid = tPriceMin + (((PriceElements.Count() - 1) - (tPriceElements.IndexOf(p) + 1)) * InstrumentTickSize);
+                                    var tPricePointMid = tPriceMin - ((tPriceElements.IndexOf(p) + 1) * InstrumentTickSize);
                                     p.PricePointLow = tPricePointMid - (InstrumentTickSize / 2);
                                     p.PricePointMid = tPricePointMid;
                                     p.PricePointHigh = tPricePointMid + (InstrumentTickSize / 2);
+                                    PriceElements.Add(p);
                                 });
                         });
 
@@ -529,10 +534,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         private PriceItemVM CreateRowForPrice(double price)
         {
             var tMasterInstrument = ChartMasterInstrument ?? ChartInstrument?.MasterInstrument;
-            // Without a master instrument the price is not rounded by the instrument, and the row
-            // is built around the value computed here.
+            // Without a master instrument the price is rounded here to the nearest tick multiple.
             var tRoundPx = tMasterInstrument == null
-                ? InstrumentTickSize * Math.Abs(price / InstrumentTickSize)
+                ? InstrumentTickSize * Math.Round(price / InstrumentTickSize)
                 : tMasterInstrument.RoundToTickSize(price);
             var tPriceItem = new PriceItemVM
             {
