@@ -154,12 +154,13 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message);
             }
             finally
             {
-                // Runs on success and on any swallowed exception, so the flag is always set, half
+                // Runs on success and after any shown exception, so the flag is always set, half
                 // a second after the work ends.
                 await Task.Delay(500);
                 isReversePending = true;

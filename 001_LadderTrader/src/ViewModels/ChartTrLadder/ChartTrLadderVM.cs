@@ -217,7 +217,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                         MergeOrdersBuySrc.MoveBuyOrdersToPrice(MergeOrdersBuyDest.PricePointMid);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message); }
                 finally
                 {
                     // Source, destination and mode are reset whether or not the move succeeded or
@@ -267,7 +267,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                         MergeOrdersSellSrc.MoveSellOrdersToPrice(MergeOrdersSellDest.PricePointMid);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message); }
                 finally
                 {
                     MergeOrdersSellSrc = null;
