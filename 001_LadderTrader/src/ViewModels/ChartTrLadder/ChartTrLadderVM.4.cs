@@ -430,7 +430,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     // A value that does not parse leaves the current PnL type unchanged.
                     try
                     {
-                        pnlSelectedType = (PerformanceUnit)Enum.Parse(typeof(PerformanceUnit), AppSettings.Default.pnlSelectedType);
+                        pnlSelectedType = (PerformanceUnit)Enum.Parse(typeof(PerformanceUnit), selectedPnLStr);
                     }
                     catch (Exception)
                     {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Linq;
 using System.Xml.Linq;
 using LadderTrader.Views.ChartTrLadder;
 using NinjaTrader.Gui.Tools;
@@ -86,10 +87,10 @@ namespace LadderTrader.Views.ChartTrLadder
 
             var accountNode = node.Element("SelectedAccount");
 
-            // The saved name is only applied to an account that already exists; nothing is
+            // The account with the saved name is selected when it still exists; nothing is
             // restored when no account is selected.
             if (_vm.SelectedAccount != null && accountNode != null)
-                _vm.SelectedAccount.DisplayName = accountNode.Value;
+                _vm.SelectedAccount = Account.All.FirstOrDefault(a => a.DisplayName == accountNode.Value) ?? _vm.SelectedAccount;
 
             var instrumentNode = node.Element("Instrument");
             if (instrumentNode != null && !string.IsNullOrEmpty(instrumentNode.Value))
