@@ -18,10 +18,9 @@ namespace LadderTrader.Converters
         {
             try
             {
-                // Reference comparison on objects: boxed value types such as two equal ints are
-                // different objects and compare unequal, while equal strings may compare equal
-                // only if they share one instance.
-                if (values[0] == values[1])
+                // Value comparison: two equal boxed numbers of one type, or two equal strings, are
+                // equal even when they are different instances.
+                if (Equals(values[0], values[1]))
                     return ResultEq;
                 return ResultNeq;
             }

@@ -35,9 +35,9 @@ namespace LadderTrader.Converters
             // notation.
             if(!success) {
                 double d;
-                success = double.TryParse((value ?? "").ToString(), out d);
-                // The cast throws OverflowException for NaN, infinity or magnitudes beyond decimal
-                // range, and nothing here catches it.
+                // NaN, infinity and magnitudes beyond decimal range count as unparsable, since the
+                // cast to decimal would throw for them.
+                success = double.TryParse((value ?? "").ToString(), out d) && Math.Abs(d) < (double)decimal.MaxValue;
                 if(success) number = (decimal)d;
             }
 

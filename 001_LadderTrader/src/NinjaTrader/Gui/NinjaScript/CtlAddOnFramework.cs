@@ -359,9 +359,10 @@ namespace NinjaTrader.Gui.NinjaScript
 							if (orderEntryColumn != null)
 							{
 								// The new 150-pixel column sits at index 2; the column that was at
-								// index 2 moves to index 3 and is set to Auto.
+								// index 2, if there was one, moves to index 3 and is set to Auto.
 								innerGrid.ColumnDefinitions.Insert(2, new ColumnDefinition { Width = new GridLength(150) });
-								innerGrid.ColumnDefinitions[3].Width = GridLength.Auto;
+								if (innerGrid.ColumnDefinitions.Count > 3)
+									innerGrid.ColumnDefinitions[3].Width = GridLength.Auto;
 							}
 
 							foreach (var child in innerGrid.Children)

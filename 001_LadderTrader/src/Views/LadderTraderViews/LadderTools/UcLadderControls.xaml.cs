@@ -29,9 +29,9 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
         public UcLadderControls()
         {
             InitializeComponent();
-            Connection.ConnectionStatusUpdate += OnConnectionStatusUpdate;
             Loaded += (e, s) =>
             {
+                Connection.ConnectionStatusUpdate += OnConnectionStatusUpdate;
                 atmSelector.AtmStrategySelectionMode = AtmStrategySelectionMode.SelectActiveAtmStrategyOnOrder;
 
                 Window.GetWindow(this).PreviewMouseDown += OnWindowPreviewMouseDown;
@@ -62,10 +62,11 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
         }
 
         /// <summary>
-        /// Release the event handler when the control is unloaded
+        /// Release the event handlers when the control is unloaded; Loaded attaches them again
         /// </summary>
         private void OnUnloaded(object e, RoutedEventArgs s)
         {
+            Connection.ConnectionStatusUpdate -= OnConnectionStatusUpdate;
             Window.GetWindow(this).PreviewMouseDown -= OnWindowPreviewMouseDown;
         }
 
