@@ -161,7 +161,7 @@ namespace EmbeddedAssemblies
             // Runs after Save, so the ladder redraws its profit column once the new unit and gross
             // setting are in place. The ladder view-model is passed to the constructor without a
             // null check, so a null one fails only here.
-            ChartTrLadderVM.changePnlVisual();
+            ChartTrLadderVM.ChangePnlVisual();
         }
 
         /// <summary>

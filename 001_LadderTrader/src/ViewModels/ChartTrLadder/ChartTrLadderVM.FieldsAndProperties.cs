@@ -69,7 +69,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         private EventHandler centerRequested;
         private EventHandler trialLimitHandler;
         private EventHandler trialRestrictedHandler;
-        private EventHandler sx;
+        private EventHandler cfgValuesLoadedHandler;
 
         private Task clearFillTask;
         private DateTime fillClearedTime;
@@ -118,21 +118,21 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         private double uiPriceTop;
         private double uiPriceBottom;
 
-        private int sh;
-        private int si;
-        private double sj;
-        private double sk;
-        private double sl;
-        private ObservableCollection<PriceItemVM> sn;
-        private ObservableCollection<PriceItemVM> so;
-        private Dispatcher sp;
-        private double sq;
-        private bool sr;
-        private bool ss;
-        private bool st;
-        private bool su;
-        private bool sv;
-        private ChartTrLadderVmConfigValues sw;
+        private int instanceId;
+        private int orderDefaultQty;
+        private double latestFillPrice;
+        private double currentPriceLastVolume;
+        private double currentPrice;
+        private ObservableCollection<PriceItemVM> priceElements;
+        private ObservableCollection<PriceItemVM> priceElementsNoData;
+        private Dispatcher uiDispatcher;
+        private double editModePrice;
+        private bool isEditModeBuy;
+        private bool isEditModeSell;
+        private bool skipNextMoveStart;
+        private bool isWindowMoving;
+        private bool isWindowVisible;
+        private ChartTrLadderVmConfigValues restoredConfig;
 
         #endregion
 
@@ -149,7 +149,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             RedBrush = FrozenBrush(_RED);
             GreenBrush = FrozenBrush(_GREEN);
             FlatBackColor = flatBackBrush;
-            changePnlVisual();
+            ChangePnlVisual();
             atmSelectionIndex = AppSettings.Default.atmSelectionIndex;
 
             CreateCommands();
@@ -279,7 +279,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         /// Closes the chart instrument's orders and position once the licence, trial, account and
         /// instrument checks pass, as Flatten and order entry check them.
         /// </summary>
-        private void CloseOrderAsync(object param)
+        private void CloseOrder(object param)
         {
             if (!Utils.IsLicenceValid()) return;
 
@@ -314,7 +314,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         /// <summary>
         /// Re-reads the PnL settings the properties dialog saved and redraws the PnL.
         /// </summary>
-        internal void changePnlVisual()
+        internal void ChangePnlVisual()
         {
             var settings = AppSettings.Default;
             CfgShowGrossPnL = settings.showGrossPnL;
@@ -454,8 +454,8 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             {
                 var totals = snapshot.Entries.FirstOrDefault(new EntryLookup { Entry = level }.MatchesEntry);
                 if (totals == null)
-                    snapshot.Entries.Add(totals = new OrderTotals { averagePrice = level.price });
-                totals.totalQuantity = level.volume;
+                    snapshot.Entries.Add(totals = new OrderTotals { price = level.price });
+                totals.ordersSell = level.volume;
             }
 
             UiDispatcher?.Invoke(() =>
@@ -463,10 +463,10 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 var rows = PriceElements.ToList();
                 foreach (var totals in snapshot.Entries)
                 {
-                    var row = rows.FirstOrDefault(r => IsPriceEqual(r.PricePointMid, totals.averagePrice));
+                    var row = rows.FirstOrDefault(r => IsPriceEqual(r.PricePointMid, totals.price));
                     if (row == null)
                         continue;
-                    totals.averagePrice = row.PricePointMid;
+                    totals.price = row.PricePointMid;
                     snapshot.StoreEntry(totals);
                 }
                 snapshot.ActivePrices = new HashSet<double>(snapshot.EntriesByPrice.Keys);
@@ -491,7 +491,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         {
             internal bool MatchesEntry(OrderTotals e)
             {
-                return e.averagePrice.ApproxCompare(Entry.price) == 0;
+                return e.price.ApproxCompare(Entry.price) == 0;
             }
         }
 

@@ -345,7 +345,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             var tIndex = FindPriceIndex(price);
             if (tIndex < 0)
                 return null;
-            return PriceElements[(int)tIndex];
+            return PriceElements[tIndex];
         }
 
         private void SetRowOrders(MarketDataType refMarketDataType, double price, long volume, DateTime? time)

@@ -133,17 +133,17 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 OrderTotals totals = Entries.FirstOrDefault(lookup.MatchesEntry);
                 if (totals == null)
                 {
-                    totals = new OrderTotals { averagePrice = lookup.Entry.price };
+                    totals = new OrderTotals { price = lookup.Entry.price };
                     Entries.Add(totals);
                 }
                 // The level's volume replaces the stored count instead of adding to it, so
                 // repeated levels at one price keep only the last volume.
-                totals.orderCount = lookup.Entry.volume;
+                totals.ordersBuy = lookup.Entry.volume;
             }
 
             internal void StoreEntry(OrderTotals e)
             {
-                EntriesByPrice[e.averagePrice] = e;
+                EntriesByPrice[e.price] = e;
             }
 
             internal bool IsActivePrice(PriceItemVM e)
@@ -175,13 +175,13 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             internal void UpdateItemOrders(PriceItemVM e)
             {
                 // The lookup uses exact double equality between the row mid and the entry's
-                // averagePrice, so both must come from the same tick arithmetic.
+                // price, so both must come from the same tick arithmetic.
                 if (EntriesByPrice.ContainsKey(e.PricePointMid))
                 {
                     OrderTotals totals = EntriesByPrice[e.PricePointMid];
                     // The casts to int drop any fractional part.
-                    e.OrdersSell = (int)totals.totalQuantity;
-                    e.OrdersBuy = (int)totals.orderCount;
+                    e.OrdersSell = (int)totals.ordersSell;
+                    e.OrdersBuy = (int)totals.ordersBuy;
                 }
             }
         }
@@ -588,7 +588,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             }
         }
 
-        private sealed class FlattenContext2
+        private sealed class FlattenContext
         {
             public List<Instrument> Instruments;
 

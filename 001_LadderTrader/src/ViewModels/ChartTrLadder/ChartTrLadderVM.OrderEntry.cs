@@ -101,14 +101,14 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 					// an ATM is selected.
 					if (!isDeltaQty && atm != null)
 					{
-						var cntAtms = cancelOrders.Select(x => x.GetOwnerStrategy()?.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
+						var atmOwnerNames = cancelOrders.Select(x => x.GetOwnerStrategy()?.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
 
-						if (cntAtms.Count > 0)
+						if (atmOwnerNames.Count > 0)
 						{
 							var ocoItems = cancelOrders.Where(x => !string.IsNullOrWhiteSpace(x.Oco)).ToList();
 							List<Order> itemsToCancel = new List<Order>(), itemsToChange = new List<Order>();
 
-							int debugQnt = 0;
+							int collectedQty = 0;
 
 							// Brackets are used in order of appearance. Each pass removes both
 							// legs of one bracket from ocoItems, so the loop ends once every
@@ -147,7 +147,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 												itemsToCancel.AddRange(pair.Where(x => x.Quantity - x.Filled <= atmBalancedQuantity));
 												// The larger leg keeps what is left over the absorbed quantity.
 												pair.Where(x => x.Quantity - x.Filled > atmBalancedQuantity).ToList().ForEach(i => { i.QuantityChanged = i.Quantity - atmBalancedQuantity; itemsToChange.Add(i); });
-												debugQnt += atmBalancedQuantity;
+												collectedQty += atmBalancedQuantity;
 											}
 										}
 										else
@@ -159,7 +159,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 												// The partial case takes the remaining delta off the
 												// total quantity of both legs.
 												pair.ForEach(i => { i.QuantityChanged = i.Quantity - deltaQnt; itemsToChange.Add(i); });
-												debugQnt += deltaQnt;
+												collectedQty += deltaQnt;
 											}
 											deltaQnt = 0;
 										}
@@ -171,8 +171,8 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 							// order, so the bracket quantity is freed before it is placed again.
 							CancelAndChangeOrders(account, itemsToChange, itemsToCancel);
 
-							if (debugQnt > 0)
-								PlaceOrder(account, instrument, tif, action, debugQnt, pricePointMid, type, null, TextResources.Text116());
+							if (collectedQty > 0)
+								PlaceOrder(account, instrument, tif, action, collectedQty, pricePointMid, type, null, TextResources.Text116());
 						}
 					}
 
@@ -449,11 +449,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 			// Collects instruments with a market order that has an OCO id or an owning strategy,
 			// plus instruments holding an open position that are not already in that list. The
 			// first list can hold the same instrument more than once.
-			var fyOrders =		SelectedAccount?.Orders?.ToList()?.Where(o => o.OrderType == OrderType.Market && (!string.IsNullOrWhiteSpace(o.Oco) || o.GetOwnerStrategy() != null)).Select(o => o.Instrument).ToList();
-			var fyPositions =	SelectedAccount?.Positions?.ToList()?.Where(p => p.Quantity != 0 && (fyOrders == null || !fyOrders.Contains(p.Instrument))).Select(p => p.Instrument).ToList();
+			var strategyOrderInstruments = SelectedAccount?.Orders?.ToList()?.Where(o => o.OrderType == OrderType.Market && (!string.IsNullOrWhiteSpace(o.Oco) || o.GetOwnerStrategy() != null)).Select(o => o.Instrument).ToList();
+			var positionInstruments = SelectedAccount?.Positions?.ToList()?.Where(p => p.Quantity != 0 && (strategyOrderInstruments == null || !strategyOrderInstruments.Contains(p.Instrument))).Select(p => p.Instrument).ToList();
 
-			var instruments = new System.Collections.ObjectModel.Collection<Instrument>(fyOrders ?? new List<Instrument>());
-			foreach (var i in fyPositions) instruments.Add(i);
+			var instruments = new System.Collections.ObjectModel.Collection<Instrument>(strategyOrderInstruments ?? new List<Instrument>());
+			foreach (var i in positionInstruments) instruments.Add(i);
 
 			if (instruments.Count > 0) account.Flatten(instruments);
 		}

@@ -49,44 +49,44 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
         public int InstanceId
         {
-            get { return sh; }
+            get { return instanceId; }
             set
             {
-                if (sh == value) return;
-                sh = value;
+                if (instanceId == value) return;
+                instanceId = value;
                 OnPropertyChanged(nameof(InstanceId));
             }
         }
 
         public int OrderDefaultQty
         {
-            get { return si; }
+            get { return orderDefaultQty; }
             set
             {
-                if (si == value) return;
-                si = value;
+                if (orderDefaultQty == value) return;
+                orderDefaultQty = value;
                 OnPropertyChanged(nameof(OrderDefaultQty));
             }
         }
 
         public double LatestFillPrice
         {
-            get { return sj; }
+            get { return latestFillPrice; }
             set
             {
-                if (sj == value) return;
-                sj = value;
+                if (latestFillPrice == value) return;
+                latestFillPrice = value;
                 OnPropertyChanged(nameof(LatestFillPrice));
             }
         }
 
         public double CurrentPriceLastVolume
         {
-            get { return sk; }
+            get { return currentPriceLastVolume; }
             set
             {
-                if (sk == value) return;
-                sk = value;
+                if (currentPriceLastVolume == value) return;
+                currentPriceLastVolume = value;
 
                 OnPropertyChanged(nameof(CurrentPriceLastVolume));
             }
@@ -94,13 +94,13 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
         public double CurrentPrice
         {
-            get { return sl; }
+            get { return currentPrice; }
             set
             {
                 // The raw value is compared before rounding, so a value that rounds to the stored
                 // price still raises the notification and clears the volume.
-                if (sl == value) return;
-                sl = ChartMasterInstrument?.RoundToTickSize(value) ?? value;
+                if (currentPrice == value) return;
+                currentPrice = ChartMasterInstrument?.RoundToTickSize(value) ?? value;
                 OnPropertyChanged(nameof(CurrentPrice));
 
                 // Every price change zeroes the volume, so CurrentPriceLastVolume must be set
@@ -111,33 +111,33 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
         public ObservableCollection<PriceItemVM> PriceElements
         {
-            get { return sn; }
+            get { return priceElements; }
             set
             {
-                if (object.Equals(sn, value)) return;
-                sn = value;
+                if (object.Equals(priceElements, value)) return;
+                priceElements = value;
                 OnPropertyChanged(nameof(PriceElements));
             }
         }
 
         public ObservableCollection<PriceItemVM> PriceElementsNoData
         {
-            get { return so; }
+            get { return priceElementsNoData; }
             set
             {
-                if (object.Equals(so, value)) return;
-                so = value;
+                if (object.Equals(priceElementsNoData, value)) return;
+                priceElementsNoData = value;
                 OnPropertyChanged(nameof(PriceElementsNoData));
             }
         }
 
         public System.Windows.Threading.Dispatcher UiDispatcher
         {
-            get { return sp; }
+            get { return uiDispatcher; }
             set
             {
-                if (object.Equals(sp, value)) return;
-                sp = value;
+                if (object.Equals(uiDispatcher, value)) return;
+                uiDispatcher = value;
                 OnPropertyChanged(nameof(UiDispatcher));
             }
         }
@@ -272,52 +272,52 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         #region EditMode
         public double EditModePrice
         {
-            get { return sq; }
+            get { return editModePrice; }
             set
             {
-                if (sq == value) return;
-                sq = value;
+                if (editModePrice == value) return;
+                editModePrice = value;
                 OnPropertyChanged(nameof(EditModePrice));
             }
         }
 
         public bool IsEditModeBuy
         {
-            get { return sr; }
+            get { return isEditModeBuy; }
             set
             {
-                if (sr == value) return;
-                sr = value;
+                if (isEditModeBuy == value) return;
+                isEditModeBuy = value;
                 OnPropertyChanged(nameof(IsEditModeBuy));
             }
         }
 
         public bool IsEditModeSell
         {
-            get { return ss; }
+            get { return isEditModeSell; }
             set
             {
-                if (ss == value) return;
-                ss = value;
+                if (isEditModeSell == value) return;
+                isEditModeSell = value;
                 OnPropertyChanged(nameof(IsEditModeSell));
             }
         }
 
         public bool IsWindowMoving
         {
-            get { return su; }
+            get { return isWindowMoving; }
             set
             {
-                if (su == value) return;
-                // While st is set, one request to start moving is used up to clear st and is
+                if (isWindowMoving == value) return;
+                // While skipNextMoveStart is set, one request to start moving clears it and is
                 // neither stored nor notified.
-                if (value && st)
+                if (value && skipNextMoveStart)
                 {
-                    st = false;
+                    skipNextMoveStart = false;
                 }
                 else
                 {
-                    su = value;
+                    isWindowMoving = value;
                     OnPropertyChanged(TextResources.Text406());
                 }
             }
@@ -325,15 +325,15 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
         public bool IsWindowVisible
         {
-            get { return sv; }
+            get { return isWindowVisible; }
             set
             {
-                if (sv == value) return;
-                sv = value;
+                if (isWindowVisible == value) return;
+                isWindowVisible = value;
                 OnPropertyChanged(TextResources.Text407());
                 // Only a change to visible refreshes order rows, position colour, PnL and merged
                 // orders; hiding refreshes nothing.
-                if (sv)
+                if (isWindowVisible)
                 {
                     OP_UpdatePriceRowsOrdersInfos(true);
                     SetFlatBackColor();
@@ -364,7 +364,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         #endregion
         #endregion
         #region SaveLoadConfiguration
-        public void SaveToXEelement(XElement element)
+        public void SaveToXElement(XElement element)
         {
             // Removes every earlier InstanceAtmInfos block at any depth, so repeated saves leave
             // exactly one.
@@ -405,7 +405,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             var xmlTif = element.Descendants("Tif").FirstOrDefault();
             var xmlSelectedPnlType = element.Descendants("SelectedPnLType").FirstOrDefault();
 
-            // If none of the six values is present, sw keeps its earlier value.
+            // If none of the six values is present, restoredConfig keeps its earlier value.
             if (xmlQty != null || xmlAccount != null || xmlInstrument != null || xmlTif != null || xmlAtm != null || xmlSelectedPnlType != null)
             {
                 string tifStr = xmlTif?.Value ?? "";
@@ -415,7 +415,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                 string qtyStr = xmlQty?.Value ?? "";
                 string selectedPnLStr = xmlSelectedPnlType?.Value ?? "";
 
-                sw = new ChartTrLadderVmConfigValues()
+                restoredConfig = new ChartTrLadderVmConfigValues()
                 {
                     StrAccount = accountStr,
                     StrAtm = atmStr,
@@ -445,13 +445,13 @@ namespace LadderTrader.ViewModels.ChartTrLadder
         /// </summary>
         public ChartTrLadderVmConfigValues GetWkConfig()
         {
-            return sw;
+            return restoredConfig;
         }
 
         public event EventHandler Evt_CfgValuesLoaded
         {
-            add { sx += value; }
-            remove { sx -= value; }
+            add { cfgValuesLoadedHandler += value; }
+            remove { cfgValuesLoadedHandler -= value; }
         }
         #endregion
 
@@ -660,9 +660,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
         private class OrderTotals
         {
-            public double averagePrice;
-            public long totalQuantity;
-            public long orderCount;
+            public double price;
+            public long ordersSell;
+            public long ordersBuy;
         }
     }
 }

@@ -78,7 +78,7 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             CmdBuyOrderMarket = new RelayCommand<object>(CmdBuyOrderMarket_Execute, CanBuyMarket);
             CmdSellOrderMarket = new RelayCommand<object>(CmdSellOrderMarket_Execute, CanSellMarket);
             CmdRevOrder = new RelayCommand<object>(ReverseOrder, CanReverseOrder);
-            CmdCloseOrder = new RelayCommand<object>(CloseOrderAsync, CanCloseOrder);
+            CmdCloseOrder = new RelayCommand<object>(CloseOrder, CanCloseOrder);
             CmdAutoCenterSet = new RelayCommand<object>(AutoCenterSetAsync, CanAutoCenterSet);
             CmdWorkingOrdersSellMoveOrMerge = new RelayCommand<object>(MergeSellOrders, CanMergeSellOrders);
             CmdWorkingOrdersBuyMoveOrMerge = new RelayCommand<object>(MergeBuyOrders, CanMergeBuyOrders);
@@ -278,11 +278,11 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
             pi.MergeOrdersCallCount++;
         }
-        private void LogMessage(string v)
+        private void LogMessage(string message)
         {
             if (isLoggingEnabled)
             {
-                Output.Process(v, PrintTo.OutputTab1);
+                Output.Process(message, PrintTo.OutputTab1);
             }
         }
 
@@ -314,9 +314,9 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             return true;
         }
 
-        public void OP_SetLatestFillPrice(double v)
+        public void OP_SetLatestFillPrice(double price)
         {
-            LatestFillPrice = v;
+            LatestFillPrice = price;
         }
 
         public void OP_ClearLatestFillPrice(bool isReasonFlat = false)
@@ -518,7 +518,6 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             {
                 if (uiPriceTop == value)
                     return;
-                var newValue = value;
                 uiPriceTop = value;
                 OnPropertyChanged(TextResources.Text373());
                 // The bound is mirrored into _UiPrTop on every change.
@@ -526,26 +525,25 @@ namespace LadderTrader.ViewModels.ChartTrLadder
 
                 // The stored value and its notification are updated before this check, so an
                 // infinite or NaN bound is kept but does not trigger a row update.
-                if (double.IsInfinity(newValue) || double.IsInfinity(newValue) || double.IsNaN(newValue))
+                if (double.IsInfinity(value) || double.IsNaN(value))
                     return;
 
-                OnPriceElementsUpdate(newValue, null);
-                ResetPriceRows(PriceElements, newValue, 0);
+                OnPriceElementsUpdate(value, null);
+                ResetPriceRows(PriceElements, value, 0);
             } }
 
         public double UiPriceBottom { get => uiPriceBottom; set
             {
                 if (uiPriceBottom == value)
                     return;
-                var newValue = value;
                 uiPriceBottom = value;
                 OnPropertyChanged(TextResources.Text374());
                 _UiPrBottom = uiPriceBottom;
 
-                if (double.IsInfinity(newValue) || double.IsInfinity(newValue) || double.IsNaN(newValue))
+                if (double.IsInfinity(value) || double.IsNaN(value))
                     return;
 
-                OnPriceElementsUpdate(newValue, null);
+                OnPriceElementsUpdate(value, null);
             } }
 
         private void SubscribeMarketDepth()
@@ -717,15 +715,15 @@ namespace LadderTrader.ViewModels.ChartTrLadder
             {
                 // Rows are ordered from highest price at index 0 to lowest at the end, so the
                 // index is counted back from the last row. For example, with a last-row low of
-                // 100.00, a tick of 0.25, y = 100.50 and 200 rows, f1 = 2 and the row index is
-                // 197.
-                var f1 = (int)((y - PriceElements.Last().PricePointLow) / InstrumentTickSize);
-                var f = PriceElements.Count - f1 - 1;
-                if (f < 0 || f >= PriceElements.Count)
+                // 100.00, a tick of 0.25, y = 100.50 and 200 rows, stepsFromBottom = 2 and the row
+                // index is 197.
+                var stepsFromBottom = (int)((y - PriceElements.Last().PricePointLow) / InstrumentTickSize);
+                var index = PriceElements.Count - stepsFromBottom - 1;
+                if (index < 0 || index >= PriceElements.Count)
                 {
                     return null;
                 }
-                var pi = PriceElements[f];
+                var pi = PriceElements[index];
                 // The computed row is accepted only if y lies in its [low, high) band. Otherwise
                 // the code falls back to a linear search. Note that the search uses the (low,
                 // high] band, so a price exactly on a boundary can resolve to the neighbouring

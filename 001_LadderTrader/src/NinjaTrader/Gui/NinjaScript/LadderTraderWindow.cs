@@ -63,7 +63,7 @@ namespace NinjaTrader.Gui.NinjaScript
 		{
 			if (this.MainTabControl != null)
 				this.MainTabControl.SaveToXElement(element);
-			ChartTrLadderVM.SaveToXEelement(element);
+			ChartTrLadderVM.SaveToXElement(element);
 		}
 
 		#endregion
