@@ -19,9 +19,9 @@ namespace NinjaTrader.Gui.NinjaScript
 	/// </summary>
 	public class CtlAddOnFramework : AddOnBase
 	{
-		const string								computerIcon				= "ControlCenterMenuItemNew";
+		const string								controlCenterNewMenuId		= "ControlCenterMenuItemNew";
 		const string								chartMenuId					= "ChartLadderTraderMenu";
-		private LadderTraderWindow	wndLtNt8	= null;
+		private LadderTraderWindow	ladderTraderWindow	= null;
 
 		protected override void OnStateChange()
 		{
@@ -42,7 +42,7 @@ namespace NinjaTrader.Gui.NinjaScript
 		protected override void OnWindowCreated(Window window)
 		{
 			CreateItemMenuInControlCenter(window);
-			FindCCMenu(window);
+			CreateChartMenu(window);
 		}
 
 
@@ -131,7 +131,7 @@ namespace NinjaTrader.Gui.NinjaScript
 
 			// Find the top System.Menu item
             foreach (DependencyObject d in cc.MainMenu)
-                if (AutomationProperties.GetAutomationId(d) == computerIcon)
+                if (AutomationProperties.GetAutomationId(d) == controlCenterNewMenuId)
 				{
 					// Only the first main-menu entry whose automation id matches computerIcon
 					// receives the new item.
@@ -159,15 +159,15 @@ namespace NinjaTrader.Gui.NinjaScript
 
 		private void OnMyAddOnMenuItemClick(object sender, RoutedEventArgs e)
 		{
-			// Each click opens a new window and overwrites wndLtNt8, so the field refers only to
-			// the most recent window.
-			wndLtNt8 = new LadderTraderWindow();
-			wndLtNt8.WindowStartupLocation	= WindowStartupLocation.CenterScreen;
-			wndLtNt8.Show();
+			// Each click opens a new window and overwrites ladderTraderWindow, so the field refers
+			// only to the most recent window.
+			ladderTraderWindow = new LadderTraderWindow();
+			ladderTraderWindow.WindowStartupLocation	= WindowStartupLocation.CenterScreen;
+			ladderTraderWindow.Show();
 		}
 
 
-		private void FindCCMenu(Window window)
+		private void CreateChartMenu(Window window)
 		{
 			var chart = window as NinjaTrader.Gui.Chart.Chart;
 			if (chart == null)
@@ -189,10 +189,10 @@ namespace NinjaTrader.Gui.NinjaScript
 		/// <summary>
 		/// http://developer.ninjatrader.com/docs/desktop/using_resources
 		/// </summary>
-		protected void CreateMenuItems(NinjaTrader.Gui.Chart.Chart cc)
+		protected void CreateMenuItems(NinjaTrader.Gui.Chart.Chart chart)
 		{
 			// Do not re-add this bar
-			foreach (var found in cc.MainMenu)
+			foreach (var found in chart.MainMenu)
 				if (AutomationProperties.GetAutomationId((DependencyObject) found) == chartMenuId)
 					return;
 
@@ -231,12 +231,12 @@ namespace NinjaTrader.Gui.NinjaScript
 			aboutMenuItem.Click	+= AboutLink_Click;
 			myMenuItem.Items.Add(aboutMenuItem);
 
-			cc.MainMenu.Add(myMenu);
+			chart.MainMenu.Add(myMenu);
 
 			myMenuItem.Visibility = Visibility.Visible;
 			// The handler is attached once per chart, because the method returns early when the
 			// menu is already present.
-			cc.MainTabControl.SelectionChanged += MainTabControlSelectionChanged;
+			chart.MainTabControl.SelectionChanged += MainTabControlSelectionChanged;
 		}
 
 
@@ -265,11 +265,11 @@ namespace NinjaTrader.Gui.NinjaScript
 
 		// We need the instance of the calling CT to be able to clean up its stuff after the AddOn adds an other CT near the end.
 		//
-		private void ShowWindow(object sender, LadderTrader.Views.ChartTrLadder.UcChartTrLadder chartTrLadderNT8, bool removeFromChart = false) 
+		private void ShowWindow(object sender, LadderTrader.Views.ChartTrLadder.UcChartTrLadder chartLadder, bool removeFromChart = false) 
 		{
 			// The dispatcher comes from the clicked element or, when re-adding, from the ladder
 			// control; if both are null, nothing below runs.
-			Dispatcher dispatcher = (sender as DependencyObject)?.Dispatcher ?? chartTrLadderNT8?.Dispatcher;
+			Dispatcher dispatcher = (sender as DependencyObject)?.Dispatcher ?? chartLadder?.Dispatcher;
 			Window parentWindow = null;
 			NinjaTrader.Gui.Chart.Chart chart = null;
 
@@ -279,7 +279,7 @@ namespace NinjaTrader.Gui.NinjaScript
 				{
 					// Invoke blocks until the parent window is assigned, so the chart test below
 					// reads the set value.
-					dispatcher?.Invoke(() => parentWindow = Window.GetWindow(sender as DependencyObject ?? chartTrLadderNT8?.ParentChartGrid));
+					dispatcher?.Invoke(() => parentWindow = Window.GetWindow(sender as DependencyObject ?? chartLadder?.ParentChartGrid));
 					chart = parentWindow as NinjaTrader.Gui.Chart.Chart;
 					if (chart == null)
 						return;
@@ -311,7 +311,7 @@ namespace NinjaTrader.Gui.NinjaScript
 
 						// A re-add request from a ladder whose stored grid no longer matches the
 						// current one is dropped.
-						if (chartTrLadderNT8 != null && innerGrid != chartTrLadderNT8.ParentChartGrid)
+						if (chartLadder != null && innerGrid != chartLadder.ParentChartGrid)
 							return;	// CT no longer exist
 
 						var ladderInGrid		= LogicalTreeHelper.FindLogicalNode(innerGrid, TextResources.Text414());
@@ -346,7 +346,7 @@ namespace NinjaTrader.Gui.NinjaScript
 						{
 							// When re-adding, the existing control is reused; otherwise a new one
 							// is named so the lookup by name above can find it later.
-							var myLadderHeader		= chartTrLadderNT8 ?? new LadderTrader.Views.ChartTrLadder.UcChartTrLadder() { Name = TextResources.Text414()
+							var ladderControl		= chartLadder ?? new LadderTrader.Views.ChartTrLadder.UcChartTrLadder() { Name = TextResources.Text414()
 																														, HorizontalAlignment = HorizontalAlignment.Stretch
 																														, VerticalAlignment = VerticalAlignment.Stretch
 																														, ReAddToChart = new Action<object, LadderTrader.Views.ChartTrLadder.UcChartTrLadder, bool>(this.ShowWindow)
@@ -379,8 +379,8 @@ namespace NinjaTrader.Gui.NinjaScript
 								}
 							}
 
-							myLadderHeader.ParentChartGrid = innerGrid;
-							myLadderHeader.IsRemovingFromChart = false;
+							ladderControl.ParentChartGrid = innerGrid;
+							ladderControl.IsRemovingFromChart = false;
 
 							{
 								// idxTop and zindex computed in this loop are not used afterwards;
@@ -394,23 +394,22 @@ namespace NinjaTrader.Gui.NinjaScript
 									if (Grid.GetColumn(ui) > 2)
 										idxTop	= idx;
 
-									int	zz					= Panel.GetZIndex(ui);
-									zindex					= Math.Min(zindex, zz); // Top
+									int	childZIndex			= Panel.GetZIndex(ui);
+									zindex					= Math.Min(zindex, childZIndex); // Top
 								}
 
-								var zIndex2				= Panel.GetZIndex(myLadderHeader);
 								// The lowest z-index draws the ladder beneath overlapping chart
 								// children.
-								Panel.SetZIndex(myLadderHeader, int.MinValue);
+								Panel.SetZIndex(ladderControl, int.MinValue);
 								idxTop					= innerGrid.Children.Count - 1;
 								// Inserts before the last child, so that child stays last in the
 								// collection.
-								innerGrid.Children.Insert(idxTop, myLadderHeader);
+								innerGrid.Children.Insert(idxTop, ladderControl);
 
-                                if (chartTrLadderNT8 == null)
-									myLadderHeader.Unloaded		+= UnloadedMethod;
+                                if (chartLadder == null)
+									ladderControl.Unloaded		+= UnloadedMethod;
 
-								Grid.SetColumn(myLadderHeader, 2);
+								Grid.SetColumn(ladderControl, 2);
 								// Forces a new layout pass after the column definitions and child
 								// columns have changed.
 								innerGrid.InvalidateVisual();
@@ -425,9 +424,9 @@ namespace NinjaTrader.Gui.NinjaScript
 
 		private void OnLadderPropertiesMenuItemClick(object sender, RoutedEventArgs e)
 		{
-			// Throws if no standalone ladder window has been opened, because wndLtNt8 is then
-			// null.
-			new LadderTrader.Views.WinCfgParams.LadderProperties(wndLtNt8.ChartTrLadderVM).ShowDialog();
+			// Throws if no standalone ladder window has been opened, because ladderTraderWindow is
+			// then null.
+			new LadderTrader.Views.WinCfgParams.LadderProperties(ladderTraderWindow.ChartTrLadderVM).ShowDialog();
 		}
 
 		#region Privates ant methods

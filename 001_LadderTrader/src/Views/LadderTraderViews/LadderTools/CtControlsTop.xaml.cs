@@ -9,7 +9,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
     {
         public CtControlsTop() => InitializeComponent();
 
-        private void ReverseOrderButton_Click(object e, RoutedEventArgs s)
+        private void ReverseOrderButton_Click(object sender, RoutedEventArgs e)
         {
             // The DataContext is inherited from the ladder window; until it is a ChartTrLadderVM
             // the click does nothing rather than throw.
@@ -21,7 +21,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
             vm.CmdRevOrder.Execute(null);
         }
         
-        private void CloseOrderButton_Click(object e, RoutedEventArgs s)
+        private void CloseOrderButton_Click(object sender, RoutedEventArgs e)
         {
             if (!(DataContext is ChartTrLadderVM vm))
                 return;

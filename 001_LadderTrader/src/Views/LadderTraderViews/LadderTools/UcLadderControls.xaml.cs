@@ -21,7 +21,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
         private Connection marketDataConnection;
         private Connection dataConnection;
 
-        #region Construcors
+        #region Constructors
 
         /// <summary>
         /// Default Constructor
@@ -29,14 +29,14 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
         public UcLadderControls()
         {
             InitializeComponent();
-            Loaded += (e, s) =>
+            Loaded += (sender, e) =>
             {
                 Connection.ConnectionStatusUpdate += OnConnectionStatusUpdate;
                 atmSelector.AtmStrategySelectionMode = AtmStrategySelectionMode.SelectActiveAtmStrategyOnOrder;
 
                 Window.GetWindow(this).PreviewMouseDown += OnWindowPreviewMouseDown;
                 ChartTrLadderVM chart = this.DataContext as ChartTrLadderVM;
-                ChartTrLadderVmConfigValues stngs = chart.GetWkConfig();
+                ChartTrLadderVmConfigValues configValues = chart.GetWkConfig();
 
                 // The selectors' starting values reach the view model as their change handlers
                 // would hand them on.
@@ -46,7 +46,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
                 chart.SelectedAtm = atmSelector.SelectedAtmStrategy;
 
                 //Delay setting the selected values until data context and controls are loaded
-                if(stngs != null)
+                if(configValues != null)
                 {
                     // Restoring is pushed off the UI thread and waited out, so the selectors have
                     // time to fill their item lists before the saved values are applied; each
@@ -54,7 +54,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
                     _ = Task.Run(async () =>
                     {
                         await Task.Delay(1500);
-                        OnConfigValuesLoaded(null, new LadderTraderCfgEventArgs { ConfigValues = stngs});
+                        OnConfigValuesLoaded(null, new LadderTraderCfgEventArgs { ConfigValues = configValues});
                     });
                 }
             };
@@ -64,7 +64,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
         /// <summary>
         /// Release the event handlers when the control is unloaded; Loaded attaches them again
         /// </summary>
-        private void OnUnloaded(object e, RoutedEventArgs s)
+        private void OnUnloaded(object sender, RoutedEventArgs e)
         {
             Connection.ConnectionStatusUpdate -= OnConnectionStatusUpdate;
             Window.GetWindow(this).PreviewMouseDown -= OnWindowPreviewMouseDown;
@@ -74,7 +74,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
 
         #region Events
 
-        void OnWindowPreviewMouseDown(object e, MouseButtonEventArgs s)
+        void OnWindowPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             // Clicking anywhere outside the quantity box while it has focus moves focus to the
             // hidden button, so the typed value is committed before the click acts.
@@ -82,9 +82,9 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
                 focusButton.Focus();
         }
 
-        void OnConfigValuesLoaded(object e, EventArgs s)
+        void OnConfigValuesLoaded(object sender, EventArgs e)
         {
-            if (s is LadderTraderCfgEventArgs lwCfgValues)
+            if (e is LadderTraderCfgEventArgs lwCfgValues)
             {
                 // Each saved setting is restored inside its own try block, so one failure does not
                 // stop the rest.
@@ -94,9 +94,9 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
                     {
                         // Only an account that still exists by display name is restored; otherwise
                         // the saved name is ignored.
-                        var lwStrategiesAcc = Account.All.FirstOrDefault(a => a.DisplayName == lwCfgValues.ConfigValues.StrAccount);
+                        var lwAccount = Account.All.FirstOrDefault(a => a.DisplayName == lwCfgValues.ConfigValues.StrAccount);
 
-                        if (lwStrategiesAcc != null)
+                        if (lwAccount != null)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -198,9 +198,9 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
                                 // Selecting a strategy raises OnAtmSelectionChanged, which
                                 // overwrites the quantity with the strategy's entry quantity; the
                                 // restored quantity is saved here and put back afterwards.
-                                int q = this.quantityUpDown.Value;
+                                int quantity = this.quantityUpDown.Value;
                                 this.atmSelector.SelectedItem = atmStrategy;
-                                this.quantityUpDown.Value = q;
+                                this.quantityUpDown.Value = quantity;
 
                                 done = true;
                                 return;
@@ -215,32 +215,32 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
               
         }
 
-        void OnConnectionStatusUpdate(object e, ConnectionStatusEventArgs s)
+        void OnConnectionStatusUpdate(object sender, ConnectionStatusEventArgs e)
         {
             // The status event may be raised off the UI thread, so the check runs on the
             // Dispatcher.
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                Connection lwConnection = s.Connection;
+                Connection lwConnection = e.Connection;
                 // Only the connections that serve the current instrument matter; other connections
                 // are ignored.
                 if (currentInstrument != null && (currentInstrument.GetDataConnection(Feature.RealtimeData, true) == lwConnection || currentInstrument.GetMarketDataConnection() == lwConnection))
                 {
                     // Any status other than Connected clears the ladder's instrument, and
                     // reconnecting puts back the instrument last chosen in the selector.
-                    if (s.Status != ConnectionStatus.Connected)
+                    if (e.Status != ConnectionStatus.Connected)
                     {
-                        if (this.DataContext is ChartTrLadderVM x)
+                        if (this.DataContext is ChartTrLadderVM lwVM)
                         {
-                            x.ChartInstrument = null;
+                            lwVM.ChartInstrument = null;
                         }
                     }
 
                     else
                     {
-                        if (this.DataContext is ChartTrLadderVM x)
+                        if (this.DataContext is ChartTrLadderVM lwVM)
                         {
-                            x.ChartInstrument = this.currentInstrument;
+                            lwVM.ChartInstrument = this.currentInstrument;
                         }
                     }
                 }
@@ -253,7 +253,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
 
         #region Properties dialog menu
 
-        private void OnAtmSelectionChanged(object e, SelectionChangedEventArgs s)
+        private void OnAtmSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!(this.DataContext is ChartTrLadderVM lwVM))
                 return;
@@ -269,7 +269,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
             }
         }
 
-        private void OnAccountSelectionChanged(object e, SelectionChangedEventArgs s)
+        private void OnAccountSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!(this.DataContext is ChartTrLadderVM lwVM))
                 return;
@@ -278,7 +278,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
             lwVM.SelectedAccount = lwAccount;
         }
 
-        private void OnQuantityValueChanged(object e, RoutedEventArgs s)
+        private void OnQuantityValueChanged(object sender, RoutedEventArgs e)
         {
             if (!(this.DataContext is ChartTrLadderVM lwVM))
                 return;
@@ -288,7 +288,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
         }
         #endregion
 
-        private void OnTifSelectionChanged(object e, RoutedEventArgs s)
+        private void OnTifSelectionChanged(object sender, RoutedEventArgs e)
         {
             if (!(this.DataContext is ChartTrLadderVM lwVM))
                 return;
@@ -310,21 +310,21 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
             }
         }
 
-        private void OnInstrumentChanged(object e, System.ComponentModel.CancelEventArgs s)
+        private void OnInstrumentChanged(object sender, System.ComponentModel.CancelEventArgs e)
         {
             if (!(this.DataContext is ChartTrLadderVM lwVM))
                 return;
 
             // The instrument comes from the sender; anything that is not an Instrument clears the
             // ladder's instrument.
-            Instrument lwInstrument = e as Instrument;
+            Instrument lwInstrument = sender as Instrument;
             lwVM.ChartInstrument = lwInstrument;
             // Kept so the connection handler can restore the instrument once its data connection
             // comes back.
             currentInstrument = lwInstrument;            
         }
 
-        private void OnTifSelectorIsEnabledChanged(object e, DependencyPropertyChangedEventArgs s)
+        private void OnTifSelectorIsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (!(this.DataContext is ChartTrLadderVM lwVM))
                 return;
@@ -335,7 +335,7 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
 
         #endregion
 
-        private void OnQuantityTextChanged(object e, System.Windows.Controls.TextChangedEventArgs s)
+        private void OnQuantityTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             if (quantityUpDown.IsKeyboardFocusWithin)
             {
@@ -345,10 +345,10 @@ namespace LadderTrader.Views.LadderTraderViews.LadderTools
             }
         }
 
-        private void OnQuantityPreviewKeyDown(object e, KeyEventArgs s)
+        private void OnQuantityPreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Enter commits the quantity by moving focus away from the box.
-            if (s.Key == Key.Return)
+            if (e.Key == Key.Return)
                 focusButton.Focus();
         }
     }
