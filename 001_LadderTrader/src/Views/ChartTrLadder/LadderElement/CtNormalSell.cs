@@ -47,7 +47,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
             if (ctrl && !shift)
             {
                 if (!AppSettings.Default.leftMouseForMITEnabled) orderType = OrderType.MIT;
-                quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+                quantity = Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1));
             }
             else if (shift && !ctrl)
             {
@@ -56,7 +56,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
             else if (!ctrl && !shift)
             {
                 if (AppSettings.Default.leftMouseForMITEnabled) orderType = OrderType.MIT;
-                quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+                quantity = Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1));
             }
             else return;
 
@@ -67,16 +67,16 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
         {
             if (e.MiddleButton == MouseButtonState.Pressed)
             {
-                bool zoom = !AppSettings.Default.middleButtonClickEnabled;
+                bool useStopLimit = !AppSettings.Default.middleButtonClickEnabled;
                 if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-                    zoom = !zoom;
+                    useStopLimit = !useStopLimit;
 
                 var vm = DataContext as PriceItemVM;
                 if (vm != null)
                 {
                     int? quantity = null;
-                    OrderType orderType = zoom ? OrderType.StopLimit : OrderType.StopMarket;
-                    quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+                    OrderType orderType = useStopLimit ? OrderType.StopLimit : OrderType.StopMarket;
+                    quantity = Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1));
                     vm.CmdSellOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
                 }
             }

@@ -42,22 +42,22 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
 
         protected override Size MeasureOverride(Size constraint)
         {
-            var d = DateTime.Now;
-            var v = base.MeasureOverride(constraint);
-            double ms = (DateTime.Now - d).TotalMilliseconds;
+            var start = DateTime.Now;
+            var size = base.MeasureOverride(constraint);
+            double ms = (DateTime.Now - start).TotalMilliseconds;
             _Sts_MeasureCount++;
             _Sts_MeasureTotalMs += ms;
-            return v;
+            return size;
         }
 
         protected override Size ArrangeOverride(Size arrangeBounds)
         {
-            var d = DateTime.Now;
-            var v = base.ArrangeOverride(arrangeBounds);
-            double ms = (DateTime.Now - d).TotalMilliseconds;
+            var start = DateTime.Now;
+            var size = base.ArrangeOverride(arrangeBounds);
+            double ms = (DateTime.Now - start).TotalMilliseconds;
             _Sts_ArrangeCount++;
             _Sts_ArrangeTotalMs += ms;
-            return v;
+            return size;
         }
 
         private void UserControl_MouseEnter(object sender, MouseEventArgs e)
@@ -117,8 +117,8 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
 
                 int? draggedItemBuy = null;
                 int? draggedItemSell = null;
-                draggedItemBuy = Math.Max(0, Math.Max(0, draggedItem.WorkingOrdersBuy + targetItem.WorkingOrdersBuy));
-                draggedItemSell = Math.Max(0, Math.Max(0, draggedItem.WorkingOrdersSell + targetItem.WorkingOrdersSell));
+                draggedItemBuy = Math.Max(0, draggedItem.WorkingOrdersBuy + targetItem.WorkingOrdersBuy);
+                draggedItemSell = Math.Max(0, draggedItem.WorkingOrdersSell + targetItem.WorkingOrdersSell);
 
                 if (draggedItemBuy > 0)
                 {
@@ -154,7 +154,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
 
                 int? quantity = null;
                 OrderType orderType = OrderType.StopMarket;
-                quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersBuy + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+                quantity = Math.Max(0, vm.WorkingOrdersBuy + (vm.ParentLadder?.SelectedQuantity ?? 1));
                 vm.CmdBuyOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
             }
         }
@@ -170,7 +170,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
 
                 int? quantity = null;
                 OrderType orderType = OrderType.StopMarket;
-                quantity = Math.Max(0, Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1)));
+                quantity = Math.Max(0, vm.WorkingOrdersSell + (vm.ParentLadder?.SelectedQuantity ?? 1));
                 vm.CmdSellOrder.Execute(new OrderInfo { quantity = quantity.Value, orderType = orderType });
             }
         }
