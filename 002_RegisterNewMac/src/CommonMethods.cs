@@ -20,17 +20,15 @@ namespace RegisterNewMac
         /// </summary>
         private static bool ExtractResult(string responseFromServer)
         {
-            string r = responseFromServer;
-
             try
             {
-                int b = r.IndexOf('/');
+                int slashIndex = responseFromServer.IndexOf('/');
                 // If the text has no '/', IndexOf gives -1 and LastIndexOf throws, which the catch
                 // turns into false.
-                int c = r.LastIndexOf('>', b);
-                var result = r.Substring(c + 1, 1);
+                int tagEndIndex = responseFromServer.LastIndexOf('>', slashIndex);
+                var result = responseFromServer.Substring(tagEndIndex + 1, 1);
 
-                return result == "0" ? false : true;
+                return result != "0";
             }
             catch (Exception ex)
             {
@@ -53,7 +51,6 @@ namespace RegisterNewMac
             }
             catch (Exception ex)
             {
-                string message = ex.Message;
             }
             return pId;
         }

@@ -17,9 +17,9 @@ namespace LadderTrader.Misc
         {
             // The element belongs to no tree, so FindResource only searches application and theme
             // resources and throws if the key is absent.
-            var free_fe = new FrameworkElement();
+            var element = new FrameworkElement();
             // The cast throws if the resource under this key is not a Brush.
-            return (Brush) free_fe.FindResource(key);
+            return (Brush) element.FindResource(key);
         }
     }
 }
