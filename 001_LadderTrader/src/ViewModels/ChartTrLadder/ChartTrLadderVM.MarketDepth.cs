@@ -94,12 +94,12 @@ namespace LadderTrader.ViewModels.ChartTrLadder
                     }
 
                     //Changing the reference, to we don't need to copy the items
-                    var tListTemp1 = bidLevels;
-                    var tListTemp2 = askLevels;
+                    var tListOldBid = bidLevels;
+                    var tListOldAsk = askLevels;
                     bidLevels = pendingBidLevels;
                     askLevels = pendingAskLevels;
-                    pendingBidLevels = tListTemp1;
-                    pendingAskLevels = tListTemp2;
+                    pendingBidLevels = tListOldBid;
+                    pendingAskLevels = tListOldAsk;
                 }
 
                 // The rows are refreshed from the swapped lists once the depth lock is released.

@@ -71,7 +71,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
         {
         }
 
-        private void Button_MouseDown_1(object sender, MouseButtonEventArgs e)
+        private void BuyButton_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.MiddleButton == MouseButtonState.Pressed)
             {

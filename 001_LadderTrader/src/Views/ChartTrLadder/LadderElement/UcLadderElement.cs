@@ -143,7 +143,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
             vm?.ParentLadder?.SetItemEditMode(vm, false);
         }
 
-        private void UserControl_ChartMouseDown(object sender, MouseButtonEventArgs e)
+        private void BuyColumn_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ChangedButton == MouseButton.Middle)
             {
@@ -159,7 +159,7 @@ namespace LadderTrader.Views.ChartTrLadder.LadderElement
             }
         }
 
-        private void UserControl_ChartMouseDown_1(object sender, MouseButtonEventArgs e)
+        private void SellColumn_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ChangedButton == MouseButton.Middle)
             {
