@@ -429,7 +429,7 @@ namespace NinjaTrader.Gui.NinjaScript
 			new LadderTrader.Views.WinCfgParams.LadderProperties(ladderTraderWindow.ChartTrLadderVM).ShowDialog();
 		}
 
-		#region Privates ant methods
+		#region Privates and methods
 
 		System.Windows.Controls.Menu	myMenu			= null;
 		NTMenuItem						myMenuItem		= null;
